@@ -15,7 +15,7 @@ namespace AzureBlob
         private static string ConnectionSting
         {
             get {
-                return "DefaultEndpointsProtocol=https;AccountName=examplestorageaccount;AccountKey=<storage-account-key>;EndpointSuffix=core.windows.net";
+                return Environment.GetEnvironmentVariable("AZURE_STORAGE_CONNECTION_STRING") ?? "DefaultEndpointsProtocol=https;AccountName=examplestorageaccount;AccountKey=<storage-account-key>;EndpointSuffix=core.windows.net";
             }
         }
         #endregion
