@@ -93,7 +93,7 @@ namespace AzureBlob
             CloudBlobClient blobClient = csa.CreateCloudBlobClient();
 
             // Get a reference to the container and the blob.
-            CloudBlobContainer container = blobClient.GetContainerReference("2018-19");
+            CloudBlobContainer container = blobClient.GetContainerReference("2018-191");
             var cloudBlockBlob = container.GetBlockBlobReference("Test-log2.txt");
             var blobs = container.ListBlobs();
 

@@ -68,5 +68,17 @@ namespace AzureBlob.Tests
             File.Delete(LogFile);
             Assert.Throws<FileNotFoundException>(() => Utility.Upload());
         }
+
+        [Fact]
+        public void DownloadReturnsTheUploadedBytesPositionedAtTheirEnd()
+        {
+            var bytes = WriteLog("read me back\n");
+            Utility.Upload();
+            using (var stream = Utility.Download())
+            {
+                Assert.Equal(stream.Length, stream.Position);
+                Assert.Equal(bytes, stream.ToArray());
+            }
+        }
     }
 }
