@@ -39,7 +39,7 @@ namespace AzureBlob
 
                 // Blob-level public access lets anyone read a blob by its URL but not list the
                 // container.
-                container.SetPermissionsAsync(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Blob });
+                container.SetPermissions(new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Blob });
 
                 // Get a reference to the blob address, then upload the file to the blob.
                 using (var fileStream = System.IO.File.Open(@"C:\d\log.txt", FileMode.Open))
@@ -57,9 +57,11 @@ namespace AzureBlob
                         var ext = fileName.Contains(".") ? Path.GetExtension(fileName).ToLower() : "." + fileName;
                         // The content type comes from the Windows registry; a missing key or value
                         // keeps "application/unknown".
-                        var regKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(ext);
-                        if (regKey != null && regKey.GetValue("Content Type") != null)
-                            fileType = regKey.GetValue("Content Type").ToString();
+                        using (var regKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(ext))
+                        {
+                            if (regKey != null && regKey.GetValue("Content Type") != null)
+                                fileType = regKey.GetValue("Content Type").ToString();
+                        }
 
                         memoryStream.ToArray();
                         // Rewind after the copy, or the upload would read from the end and send no

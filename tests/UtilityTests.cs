@@ -43,6 +43,31 @@ namespace AzureBlob.Tests
         }
 
         [Fact]
+        public void UploadThatCannotSetThePublicAccessThrows()
+        {
+            WriteLog("not published\n");
+            var connectionString = Environment.GetEnvironmentVariable("AZURE_STORAGE_CONNECTION_STRING");
+            var account = CloudStorageAccount.Parse(connectionString);
+            // An account SAS may create the container and write the blob, but not set its access.
+            var sas = account.GetSharedAccessSignature(new SharedAccessAccountPolicy
+            {
+                Permissions = SharedAccessAccountPermissions.Read | SharedAccessAccountPermissions.Write | SharedAccessAccountPermissions.Create,
+                Services = SharedAccessAccountServices.Blob,
+                ResourceTypes = SharedAccessAccountResourceTypes.Container | SharedAccessAccountResourceTypes.Object,
+                SharedAccessExpiryTime = DateTimeOffset.UtcNow.AddHours(1)
+            });
+            Environment.SetEnvironmentVariable("AZURE_STORAGE_CONNECTION_STRING", "BlobEndpoint=" + account.BlobEndpoint + ";SharedAccessSignature=" + sas);
+            try
+            {
+                Assert.Throws<StorageException>(() => Utility.Upload());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("AZURE_STORAGE_CONNECTION_STRING", connectionString);
+            }
+        }
+
+        [Fact]
         public void UploadTakesTheContentTypeFromTheRegistry()
         {
             WriteLog("typed\n");
