@@ -68,8 +68,7 @@ namespace AzureBlob
                         // bytes.
                         memoryStream.Seek(0, SeekOrigin.Begin);
                         cloudBlockBlob.Properties.ContentType = fileType;
-                        cloudBlockBlob.UploadFromStream(
-                            memoryStream, null, null, null);
+                        cloudBlockBlob.UploadFromStream(memoryStream);
                     }
                 }
 
