@@ -63,7 +63,6 @@ namespace AzureBlob
                                 fileType = regKey.GetValue("Content Type").ToString();
                         }
 
-                        memoryStream.ToArray();
                         // Rewind after the copy, or the upload would read from the end and send no
                         // bytes.
                         memoryStream.Seek(0, SeekOrigin.Begin);
@@ -96,7 +95,6 @@ namespace AzureBlob
             // Get a reference to the container and the blob.
             CloudBlobContainer container = blobClient.GetContainerReference("2018-191");
             var cloudBlockBlob = container.GetBlockBlobReference("Test-log2.txt");
-            var blobs = container.ListBlobs();
 
             var memoryStream = new MemoryStream();
             cloudBlockBlob.DownloadToStream(memoryStream);
